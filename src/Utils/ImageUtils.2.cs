@@ -5,7 +5,7 @@ using SkiaSharp;
 
 namespace Resto.Front.Api.HtmlForge.Utils
 {
-    public static class ImageUtils
+    public static partial class ImageUtils
     {
 
         public static string ImageToBase64(SKImage image)
@@ -29,21 +29,6 @@ namespace Resto.Front.Api.HtmlForge.Utils
                     ImageToBase64(image),
                     new XAttribute("resizeMode", "clip")
                     );
-        }
-
-        public static SKImage CropImage(SKBitmap bitmap, int width, int height)
-        {
-            return CropImage(bitmap, 0, width, height);
-        }
-
-        public static SKImage CropImage(SKBitmap bitmap, int sourceY, int width, int height)
-        {
-            var clampedWidth = Math.Min(width, bitmap.Width);
-            var clampedHeight = Math.Min(height, bitmap.Height - sourceY);
-            var subset = new SKRectI(0, sourceY, clampedWidth, sourceY + clampedHeight);
-            var bitmap2 = new SKBitmap(clampedWidth, clampedHeight, false);
-            bitmap.ExtractSubset(bitmap2, subset);
-            return SKImage.FromBitmap(bitmap2);
         }
     }
 }

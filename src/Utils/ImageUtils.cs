@@ -8,7 +8,7 @@ namespace Resto.Front.Api.HtmlForge.Utils
     using System.Xml.Linq;
     using SkiaSharp;
 
-    public static class ImageUtils
+    public static partial class ImageUtils
     {
         public static XElement GetXElementFromPng(byte[] png)
         {
