@@ -8,18 +8,20 @@ using System.Threading.Tasks;
 using OpenQA.Selenium;
 using OpenQA.Selenium.Firefox;
 using OpenQA.Selenium.Support.UI;
+using Resto.Front.Api.HtmlForge.Services.Abstractions;
 using Resto.Front.Api.HtmlForge.Utils;
 using SkiaSharp;
 using Image = SkiaSharp.SKImage;
 
 namespace Resto.Front.Api.HtmlForge.Services
 {
-    public class FirefoxService : IDisposable
+    public class FirefoxHtmlRenderer : IHtmlRenderer, IDisposable
     {
         private static readonly string ApplyStyleScriptText = FileUtils.LoadResource("Resources.JavaScript.ApplyStyle.js");
         private static readonly string GetPageHeightScriptText = FileUtils.LoadResource("Resources.JavaScript.GetPageHeight.js");
         private static readonly string WaitForStableLayoutScriptText = FileUtils.LoadResource("Resources.JavaScript.WaitForStableLayout.js");
 
+        private readonly Config config;
         private FirefoxOptions defaultOptions;
         private FirefoxDriverService driverService;
         private FirefoxDriver browser;
@@ -28,8 +30,9 @@ namespace Resto.Front.Api.HtmlForge.Services
         private int lastHeight = 1024;
         private readonly TimeSpan loadPageTimeout = TimeSpan.FromSeconds(10);
 
-        public FirefoxService()
+        public FirefoxHtmlRenderer(Config config, IPluginLog log)
         {
+            this.config = config;
             Task.Run(StartBrowser).ContinueWith(task =>
                 PluginContext.Log.Warn("Failed to start browser: $" + task.Exception?.Flatten().InnerException?.Message),
                 TaskContinuationOptions.OnlyOnFaulted);
@@ -69,11 +72,11 @@ namespace Resto.Front.Api.HtmlForge.Services
                 var uri = new Uri(fileName);
                 browser.Navigate().GoToUrl(uri.AbsoluteUri);
 
-                var applyStyleScript = ServicesProvider.Instance.Config.ReadCss()
+                var applyStyleScript = config.ReadCss()
                     .Replace("$width", $"{width}px")
                     .Replace("$height", $"{2000}px")
-                    .Replace("$targetHeight", height.HasValue ? $"{height.Value}px" : "auto")
-                    .Replace("$targetHeightOverflow", height.HasValue ? "hidden" : "visible");
+                    .Replace("$targetHeightOverflow", height.HasValue ? "hidden" : "visible")
+                    .Replace("$targetHeight", height.HasValue ? $"{height.Value}px" : "auto");
                 browser.ExecuteScript(ApplyStyleScriptText, applyStyleScript);
                 WaitForStableLayout();
                 ResizeViewportToContentHeight(width + 15, 80, 20000);
@@ -168,8 +171,8 @@ namespace Resto.Front.Api.HtmlForge.Services
                                    $"Session ID: {sessionId}{Environment.NewLine}" +
                                    $"Geckodriver Process ID: {geckoProcessId}{Environment.NewLine}" +
                                    $"Capabilities:{Environment.NewLine}{browser.Capabilities}");
-            if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows) && ServicesProvider.Instance.Config.GeckoDriverWatchdogEnabled) {
-                Native.Windows.GeckoDriverMonitor.StartWatchdog(geckoProcessId);
+            if (System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows) && config.GeckoDriverWatchdogEnabled) {
+                Native.Windows.GeckoDriverMonitor.StartWatchdog(geckoProcessId, config);
             }
             }
         }

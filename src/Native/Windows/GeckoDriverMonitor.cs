@@ -7,14 +7,14 @@ namespace Resto.Front.Api.HtmlForge.Native.Windows
 {
     public static class GeckoDriverMonitor
     {
-        public static void StartWatchdog(int geckoDriverProcessId) {
+        public static void StartWatchdog(int geckoDriverProcessId, Config config) {
             var currentProcessId = Process.GetCurrentProcess().Id;
             if (!FileUtils.TryGetWatchdogFileName(out var watchdogFileName, out var logFileName)) {
                 PluginContext.Log.Warn($"Watchdog script not found: \"{watchdogFileName}\"");
                 return;
             }
 
-            var watchdogLog = ServicesProvider.Instance.Config.GeckoDriverWatchdogLoggingEnabled
+            var watchdogLog = config.GeckoDriverWatchdogLoggingEnabled
                 ? $"\"{logFileName}\""
                 : "nul";
             var startInfo = new ProcessStartInfo
