@@ -73,6 +73,18 @@ namespace Resto.Front.Api.HtmlForge.Services
         public int RenderedImageMaxAgeDays { get; set; } = 10;
 
         /// <summary>
+        /// Defaults to true; on Windows a watchdog script then ends geckodriver once the host is gone.
+        /// </summary>
+        [XmlElement("GeckoDriverWatchdogEnabled")]
+        public bool GeckoDriverWatchdogEnabled { get; set; } = true;
+
+        /// <summary>
+        /// Defaults to false; true makes the watchdog script log to GeckoDriverWatchdog.log.
+        /// </summary>
+        [XmlElement("GeckoDriverWatchdogLoggingEnabled")]
+        public bool GeckoDriverWatchdogLoggingEnabled { get; set; } = false;
+
+        /// <summary>
         /// Private, so within this code instances come only from the deserializer in TryLoadConfig.
         /// </summary>
         private Config()

@@ -46,6 +46,15 @@ namespace Resto.Front.Api.HtmlForge.Utils
             return File.Exists(firefoxFileName) && File.Exists(geckoFileName);
         }
 
+        public static bool TryGetWatchdogFileName(out string watchdogFileName, out string logFileName)
+        {
+            // The script ships beside the plugin; its log goes to the host's data folder. Both out
+            // paths are set; false when the script is missing.
+            watchdogFileName = Path.Combine(GetPluginAssemblyDir(), "GeckoDriverWatchdog.cmd");
+            logFileName = Path.Combine(PluginContext.Integration.GetDataStorageDirectoryPath(), "GeckoDriverWatchdog.log");
+            return File.Exists(watchdogFileName);
+        }
+
         public static void SaveToFile(string fileName, string text)
         {
             // Overwrites an existing file.

@@ -1,0 +1,7 @@
+namespace Resto.Front.Api.HtmlForge.Services.Abstractions
+{
+    public interface IRenderedImageCleanupService
+    {
+        void DeleteOldImages();
+    }
+}
