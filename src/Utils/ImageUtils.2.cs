@@ -18,7 +18,7 @@ namespace Resto.Front.Api.HtmlForge.Utils
         public static void SaveImageToFile(SKImage image, string filename)
         {
             using var data = image.Encode(SKEncodedImageFormat.Png, 100);
-            using var fileStream = File.OpenWrite(filename);
+            using var fileStream = File.Create(filename);
             data.SaveTo(fileStream);
         }
 

@@ -32,7 +32,7 @@ namespace Resto.Front.Api.HtmlForge.Utils
             var actualHeight = Math.Min(height, bitmap.Height - sourceY);
             // Crops the bitmap to the width and length, if the bitmap was initially smaller then the bitmap will remain unchanged
             var cropRect = new SKRectI(0, sourceY, actualWidth, sourceY + actualHeight);
-            var croppedBitmap = new SKBitmap(actualWidth, actualHeight);
+            using var croppedBitmap = new SKBitmap(actualWidth, actualHeight);
 
             bitmap.ExtractSubset(croppedBitmap, cropRect);
             return SKImage.FromBitmap(croppedBitmap);
