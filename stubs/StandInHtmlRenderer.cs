@@ -8,10 +8,10 @@ namespace Resto.Front.Api.HtmlForge.Tests
 {
     using System;
     using System.Collections.Generic;
-    using System.IO;
     using System.Linq;
     using System.Xml.Linq;
     using Resto.Front.Api.HtmlForge.Services.Abstractions;
+    using Resto.Front.Api.HtmlForge.Utils;
     using SkiaSharp;
 
     public sealed class StandInHtmlRenderer : IHtmlRenderer
@@ -24,9 +24,8 @@ namespace Resto.Front.Api.HtmlForge.Tests
             if (!string.IsNullOrWhiteSpace(fullScreenshotFileName))
             {
                 using (var full = Draw(html, width, null))
-                using (var data = full.Encode(SKEncodedImageFormat.Png, 100))
                 {
-                    File.WriteAllBytes(fullScreenshotFileName, data.ToArray());
+                    ImageUtils.SaveImageToFile(full, fullScreenshotFileName);
                 }
             }
 
