@@ -111,9 +111,8 @@ namespace Resto.Front.Api.HtmlForge.Services
             {
                 // Existing files are never overwritten, so local edits survive restarts. The first
                 // exception aborts the rest of the list and returns false.
-                foreach (var (resourceRelativePath, outputRelativePath) in resourcesToCopy)
+                foreach (var (resourceRelativePath, outputFileName) in resourcesToCopy)
                 {
-                    var outputFileName = outputRelativePath;
                     var outputDir = Path.GetDirectoryName(outputFileName);
 
                     if (outputDir != null)
