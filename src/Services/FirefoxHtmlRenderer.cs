@@ -74,7 +74,7 @@ namespace Resto.Front.Api.HtmlForge.Services
 
                 var applyStyleScript = config.ReadCss()
                     .Replace("$width", $"{width}px")
-                    .Replace("$height", $"{2000}px")
+                    .Replace("$height", $"{lastHeight}px")
                     .Replace("$targetHeightOverflow", height.HasValue ? "hidden" : "visible")
                     .Replace("$targetHeight", height.HasValue ? $"{height.Value}px" : "auto");
                 browser.ExecuteScript(ApplyStyleScriptText, applyStyleScript);
