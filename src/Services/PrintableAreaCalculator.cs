@@ -28,7 +28,7 @@ namespace Resto.Front.Api.HtmlForge.Services
                 width = DefaultWidth;
             }
             // Roll paper has no lines, so its height is not limited.
-            int? height = printer.HeightInLines > 0 ? printer.HeightInLines * DotsPerLine : (int?)null;
+            int? height = printer.HeightInLines > 0 ? printer.HeightInLines * DotsPerLine : null;
             return (width, height);
         }
     }

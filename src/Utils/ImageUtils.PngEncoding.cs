@@ -11,8 +11,7 @@ namespace Resto.Front.Api.HtmlForge.Utils
         public static string ImageToBase64(SKImage image)
         {
             using var data = image.Encode(SKEncodedImageFormat.Png, 100);
-            byte[] bytes = data.ToArray();
-            return Convert.ToBase64String(bytes);
+            return Convert.ToBase64String(data.ToArray());
         }
 
         public static void SaveImageToFile(SKImage image, string filename)

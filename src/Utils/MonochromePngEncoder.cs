@@ -217,7 +217,7 @@ namespace Resto.Front.Api.HtmlForge.Utils
             {
                 // Table-driven reflected CRC: the low byte of the running value, XORed with the
                 // input byte, picks the table entry.
-                crc = CrcTable[((int)crc ^ value) & 0xFF] ^ (crc >> 8);
+                crc = CrcTable[(crc ^ value) & 0xFF] ^ (crc >> 8);
             }
             return crc;
         }
@@ -234,7 +234,7 @@ namespace Resto.Front.Api.HtmlForge.Utils
                     // entry is the CRC of one byte processed bit by bit, low bit first.
                     c = (c & 1) != 0 ? 0xEDB88320 ^ (c >> 1) : c >> 1;
                 }
-                table[(int)n] = c;
+                table[n] = c;
             }
             return table;
         }

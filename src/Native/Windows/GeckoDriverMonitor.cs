@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using Resto.Front.Api.HtmlForge.Services;
 using Resto.Front.Api.HtmlForge.Utils;
-using Process = System.Diagnostics.Process;
 
 namespace Resto.Front.Api.HtmlForge.Native.Windows
 {
